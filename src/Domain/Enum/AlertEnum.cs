@@ -1,0 +1,10 @@
+namespace CloudantService.Domain.Enum
+{
+    /// <summary>
+    /// Kind of a "Notify" row.
+    /// </summary>
+    public enum AlertEnum
+    {
+        Device = 1
+    }
+}
