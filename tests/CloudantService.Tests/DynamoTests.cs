@@ -63,10 +63,7 @@ namespace CloudantService.Tests
 
         private static Geolocation Extract(long ts, string date, object fields, string eui = Farm.Eui)
         {
-            JObject reported = JObject.FromObject(fields);
-            reported["EUI"] = eui;
-            reported["date"] = date;
-            JObject item = new JObject() { ["EUI"] = eui, ["payload"] = new JObject() { ["state"] = new JObject() { ["reported"] = reported } } };
+            JObject item = Uplinks.Item(date, fields, eui);
             return new TagFuncions.ExtractJson().CreateGeolocationFromJsonDynamo(JObject.Parse(item.ToString()), ts.ToString());
         }
 

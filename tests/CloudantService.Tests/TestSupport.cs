@@ -107,11 +107,20 @@ namespace CloudantService.Tests
         /// </summary>
         public static void Put(long ts, string date, object fields, string eui = Farm.Eui)
         {
+            JObject item = Item(date, fields, eui);
+            item["ts"] = ts.ToString();
+            client.PutItemAsync(new PutItemRequest() { TableName = "Uplinks", Item = Document.FromJson(item.ToString()).ToAttributeMap() }).GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// An uplink item without its key "ts": the reading's fields, the device and its time.
+        /// </summary>
+        public static JObject Item(string date, object fields, string eui)
+        {
             JObject reported = JObject.FromObject(fields);
             reported["EUI"] = eui;
             reported["date"] = date;
-            JObject item = new JObject() { ["EUI"] = eui, ["payload"] = new JObject() { ["state"] = new JObject() { ["reported"] = reported } }, ["ts"] = ts.ToString() };
-            client.PutItemAsync(new PutItemRequest() { TableName = "Uplinks", Item = Document.FromJson(item.ToString()).ToAttributeMap() }).GetAwaiter().GetResult();
+            return new JObject() { ["EUI"] = eui, ["payload"] = new JObject() { ["state"] = new JObject() { ["reported"] = reported } } };
         }
 
         public static List<JObject> All()
