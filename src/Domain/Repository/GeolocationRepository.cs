@@ -1,7 +1,6 @@
 using CloudantService.Domain.Exceptions;
 using CloudantService.Domain.Model;
 using Npgsql;
-using NpgsqlTypes;
 using System;
 using System.Collections.Generic;
 using System.Text;
