@@ -84,6 +84,17 @@ CREATE TABLE public."Trajectory" (
     "Active" boolean NOT NULL DEFAULT true
 );
 
+-- TrajectoryRepository.Create writes only "DeviceId"; the lookup by device code reads "DeviceCode".
+CREATE FUNCTION public.set_trajectory_device_code() RETURNS trigger AS $$
+BEGIN
+    NEW."DeviceCode" := (SELECT d."Code" FROM public."Device" d WHERE d."Id" = NEW."DeviceId");
+    RETURN NEW;
+END;
+$$ LANGUAGE plpgsql;
+
+CREATE TRIGGER trajectory_device_code BEFORE INSERT ON public."Trajectory"
+    FOR EACH ROW EXECUTE FUNCTION public.set_trajectory_device_code();
+
 CREATE TABLE public."Geolocation" (
     "Id" bigserial PRIMARY KEY,
     "TrajectoryId" bigint NOT NULL REFERENCES public."Trajectory" ("Id"),

@@ -19,8 +19,10 @@ namespace CloudantService.Tests
         public void RepositoryCallsThatTheServiceNeverMakesRunOnTheSchema()
         {
             Farm.Seed();
-            Database.Execute("INSERT INTO \"Trajectory\" (\"DateTrajectory\", \"AnimalId\", \"PropertyId\", \"DeviceId\", \"DeviceCode\") " +
-                "VALUES ($1, 1, 1, 1, $2)", new DateTime(2026, 12, 10), Farm.Eui);
+            new TrajectoryRepository().Create(new Trajectory()
+            {
+                DateTrajectory = new DateTime(2026, 12, 10), Animal = new Animal() { Id = 1 }, PropertyId = 1, Device = new Device() { Id = 1 }
+            });
             Database.Execute("INSERT INTO \"Geolocation\" (\"TrajectoryId\", \"FrameCounter\", \"Coordinate\") VALUES (1, 1, $1)", new NpgsqlPoint(5, 5));
             NotifyRepository notifyRepository = new NotifyRepository();
             NotifyDeviceRepository notifyDeviceRepository = new NotifyDeviceRepository();
@@ -30,7 +32,7 @@ namespace CloudantService.Tests
                 Type = AlertDeviceEnum.AnimalOutArea, NotifyId = notify.Id, Device = new Device() { Id = 1 }, GeolocationId = 1, AreaId = 1
             });
 
-            Assert.Equal(1, new TrajectoryRepository().VerifyExistTrajectoryWithDeviceAndAnimalId(Farm.Eui, 1));
+            Assert.Equal(1, new TrajectoryRepository().VerifyExistTrajectoryWithDeviceAndAnimalId(Farm.Eui.ToLowerInvariant(), 1));
             Assert.Equal(0, new TrajectoryRepository().VerifyExistTrajectoryWithDeviceAndAnimalId(Farm.Eui, 2));
             Assert.Equal(notify.Id, notifyDeviceRepository.GetByGeolocationId(1).NotifyId);
             Assert.Equal(notifyDevice.Id, Assert.Single(notifyDeviceRepository.ListByPropertyId(1)).Id);

@@ -73,7 +73,7 @@ namespace CloudantService.Tests
     /// </summary>
     public static class Farm
     {
-        public const string Eui = "0011223344556677";
+        public const string Eui = "00112233445566AB";
 
         public static void Seed(bool alerts = true)
         {
