@@ -62,7 +62,7 @@ namespace CloudantService.Tests
             Database.Execute("INSERT INTO \"User\" (\"Name\", \"Email\", \"AcceptanceTerms\", \"ViewNotifies\") VALUES ($1, $2, true, true)",
                 "Bob", "bob@example.com");
             Database.Execute("INSERT INTO \"UserProperty\" VALUES (2, 1)");
-            Uplinks.Put(1000, "2026-12-10T12:00:00Z", new { fcnt = 1, lat = 50, lng = 40, batPct = 12 });
+            Uplinks.Put(1000, "2026-12-10T12:00:00Z", new { fcnt = 1, lat = 50.5, lng = 40.25, batPct = 12 });
 
             using (MailReceiver mails = new MailReceiver())
             using (Service service = new Service())
@@ -73,7 +73,7 @@ namespace CloudantService.Tests
                 Assert.All(mails.Messages, mail => Assert.Equal("ann@example.com", mail.To));
                 Assert.All(mails.Messages, mail => Assert.Contains("Animal: A1 - Bessie (female)", mail.Data));
                 Assert.All(mails.Messages, mail => Assert.Contains("Device: " + Farm.Eui, mail.Data));
-                Assert.All(mails.Messages, mail => Assert.Contains("Coordinate: (40,50)", mail.Data));
+                Assert.All(mails.Messages, mail => Assert.Contains("Coordinate: (40.25,50.5)", mail.Data));
                 Assert.Contains("Subject: Low battery", mails.Messages[0].Data);
                 Assert.Contains("Battery: 12%", mails.Messages[0].Data);
                 Assert.Contains("Subject: Animal out of its area", mails.Messages[1].Data);
@@ -85,7 +85,7 @@ namespace CloudantService.Tests
         public void EventsArePostedToThePropertysForwarderWithBasicAuthentication()
         {
             Farm.Seed(alerts: false);
-            using (PostReceiver posts = new PostReceiver())
+            using (PostReceiver posts = new PostReceiver(2000))
             {
                 AddForwarder(posts.Url, "farm-user");
                 Uplinks.Put(1000, "2026-12-10T12:00:00Z", new { fcnt = 1, lat = 5, lng = 6 });
@@ -93,7 +93,8 @@ namespace CloudantService.Tests
                 using (Service service = new Service())
                 {
                     service.WaitForCycle(1);
-                    Eventually.True(() => posts.Posts.Count == 1, "One post expected:\n" + service.Output);
+                    // The cycle goes on only once the post was answered.
+                    Assert.Single(posts.Posts);
                 }
 
                 (var body, var authorization) = posts.Posts[0];

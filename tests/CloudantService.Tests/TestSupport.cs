@@ -158,6 +158,8 @@ namespace CloudantService.Tests
         public Service(params string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            // In a culture that writes decimals with a comma, as a property's server may run.
+            info.Environment["LC_ALL"] = "es_UY.UTF-8";
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "CloudantService.dll"));
             foreach (string arg in args)
             {
@@ -283,7 +285,7 @@ namespace CloudantService.Tests
 
     /// <summary>
     /// Receives the forwarded posts on a port of this machine, keeping each body and its
-    /// Authorization header.
+    /// Authorization header, answerAfter milliseconds after it came.
     /// </summary>
     public sealed class PostReceiver : IDisposable
     {
@@ -291,8 +293,11 @@ namespace CloudantService.Tests
         public readonly List<(JObject Body, string Authorization)> Posts = new List<(JObject, string)>();
         public readonly string Url = "http://127.0.0.1:5055/";
 
-        public PostReceiver()
+        private readonly int answerAfter;
+
+        public PostReceiver(int answerAfter = 0)
         {
+            this.answerAfter = answerAfter;
             listener.Prefixes.Add(Url);
             listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
@@ -306,6 +311,7 @@ namespace CloudantService.Tests
                 {
                     HttpListenerContext context = listener.GetContext();
                     string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    Thread.Sleep(answerAfter);
                     lock (Posts) { Posts.Add((JObject.Parse(body), context.Request.Headers["Authorization"])); }
                     context.Response.Close();
                 }

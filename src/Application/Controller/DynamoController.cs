@@ -507,7 +507,7 @@ namespace CloudantService.Application.Controller
         {
             ForwarderController forwarderController = new ForwarderController();
             forwarderController.CreateJSONToForward(geolocation, animal, propertyForwarder);
-            forwarderController.ForwardingDataToUrl(propertyForwarder.Url, propertyForwarder.User, propertyForwarder.Password);
+            forwarderController.ForwardingDataToUrl(propertyForwarder.Url, propertyForwarder.User, propertyForwarder.Password).Wait();
         }
 
         private void UpdateJsonListWithReadedAttribute(ICollection<string> listJsons)

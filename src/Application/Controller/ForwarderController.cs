@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace CloudantService.Application.Controller
 {
@@ -54,11 +55,11 @@ namespace CloudantService.Application.Controller
                         break;
 
                     case PropertyForwarderFieldsEnum.Latitude:
-                        values.Add(kvp.Value, geolocation.Coordinate.Y.ToString());
+                        values.Add(kvp.Value, geolocation.Coordinate.Y.ToString(CultureInfo.InvariantCulture));
                         break;
 
                     case PropertyForwarderFieldsEnum.Longitude:
-                        values.Add(kvp.Value, geolocation.Coordinate.X.ToString());
+                        values.Add(kvp.Value, geolocation.Coordinate.X.ToString(CultureInfo.InvariantCulture));
                         break;
 
                     case PropertyForwarderFieldsEnum.PropertyId:
@@ -74,10 +75,10 @@ namespace CloudantService.Application.Controller
         }
 
         /// <summary>
-        /// async void: the caller continues without waiting, and exceptions after the first await
-        /// cannot be caught by the caller.
+        /// The returned task completes when the response was read, and carries its exceptions to
+        /// the caller.
         /// </summary>
-        public async void ForwardingDataToUrl(string url, string user, string password)
+        public async Task ForwardingDataToUrl(string url, string user, string password)
         {
             LogUtil.WriteLine(payload);
 

@@ -55,9 +55,8 @@ namespace CloudantService.Domain.Model
 
         public override string ToString()
         {
-            // Uses the current culture, so in a culture with a comma decimal separator this output
-            // cannot be parsed back.
-            return $"({X},{Y})";
+            // Written with '.' as the decimal separator in every culture, so Parse reads it back.
+            return FormattableString.Invariant($"({X},{Y})");
         }
     }
 }
