@@ -206,7 +206,8 @@ namespace CloudantService.Tests
     }
 
     /// <summary>
-    /// Waits until the condition holds, for the service's posts and e-mails sent in the background.
+    /// Waits up to 30 seconds until the condition holds, for what the test receivers keep of the
+    /// service's posts and e-mails.
     /// </summary>
     public static class Eventually
     {
