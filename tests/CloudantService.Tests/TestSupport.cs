@@ -181,7 +181,14 @@ namespace CloudantService.Tests
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (Output.Contains(text) == false)
             {
-                Assert.True(DateTime.Now < end && process.HasExited == false, "No '" + text + "' in the output:\n" + Output);
+                if (process.HasExited)
+                {
+                    // Waits for the rest of the output, which may come after the exit is seen.
+                    process.WaitForExit();
+                    Assert.True(Output.Contains(text), "No '" + text + "' in the output:\n" + Output);
+                    return;
+                }
+                Assert.True(DateTime.Now < end, "No '" + text + "' in the output:\n" + Output);
                 Thread.Sleep(100);
             }
         }
