@@ -67,9 +67,9 @@ namespace CloudantService.Domain.Repository
 
                         command.CommandText = sql.ToString();
 
-                        // The enum is cast to byte and then to int, so the value stored is its
-                        // numeric code and not its name.
-                        command.Parameters.AddWithValue("alertType", (int)(byte)notifyDevice.Type);
+                        // The enum is cast to int, so the value stored is its numeric code and
+                        // not its name.
+                        command.Parameters.AddWithValue("alertType", (int)notifyDevice.Type);
                         command.Parameters.AddWithValue("notifyId", notifyDevice.NotifyId);
                         command.Parameters.AddWithValue("deviceId", notifyDevice.Device.Id);
                         command.Parameters.AddWithValue("geolocationId", notifyDevice.GeolocationId);
