@@ -382,7 +382,7 @@ namespace CloudantService.Application.Controller
             }
 
             // Caso necessite de alerta de bateria... 
-            if (updateDataEventType != 0)
+            if (updateDataEventType != EventEnum.DataTransmission)
             {
                 listEventType.Add(updateDataEventType);
             }
