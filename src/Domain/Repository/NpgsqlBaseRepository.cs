@@ -44,12 +44,10 @@ namespace CloudantService.Domain.Repository
             // Release the connection resources.
             if (conn != null)
             {
-                // Closing returns the connection to the pool. Setting the local to null does not
-                // affect the caller's variable.
+                // Closing returns the connection to the pool.
                 if (conn.State != System.Data.ConnectionState.Closed)
                 {
                     conn.Close();
-                    conn = null;
                 }
             }
         }
@@ -70,9 +68,7 @@ namespace CloudantService.Domain.Repository
 
         public NpgsqlPoint ParsePoint(Point point)
         {
-            NpgsqlPoint position = new NpgsqlPoint(point.X, point.Y);
-
-            return position;
+            return new NpgsqlPoint(point.X, point.Y);
         }
 
     }
